@@ -306,7 +306,7 @@ namespace plugins
          
             Log.WriteLine("plugin_deiss_ws BeltaroEnviarLoteRpsSincrono v6 21/02/2024");
             
-            Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
+            resposta = Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
         }
 
         // ConsultarLoteRps - Disponibiliza a situação de um lote já enviado anteriormente
@@ -2273,7 +2273,7 @@ namespace plugins
             }
             else
             {
-                return FunGenericas.retornaNumeroNfse(psNumeroNfse);
+                return retornaNumeroNfse(psNumeroNfse);
             }
             
         }
