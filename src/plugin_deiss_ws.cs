@@ -383,7 +383,7 @@ namespace plugins
                         XmlNodeList prestChavesNF = xmlDoc.GetElementsByTagName("IdentificacaoRps", "*");
                         if (prestChavesNF.Count > 0)
                         {
-                            string vArquivoLote = vPastaLote + "\\" +
+                            string vArquivoLote = vPastaLote +
                                 envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." +
                                 prestChavesNF[0].ChildNodes[0].InnerText + "." +
                                 prestChavesNF[0].ChildNodes[1].InnerText;
@@ -466,7 +466,7 @@ namespace plugins
                         Directory.CreateDirectory(vPastaLote);
                     }
 
-                    string vArquivoLote = vPastaLote + "\\" +
+                    string vArquivoLote = vPastaLote +
                         envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." +
                         envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." +
                         envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
