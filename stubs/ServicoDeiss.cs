@@ -27,6 +27,16 @@ namespace servico_deiss_ws
             public XElement CompNfse;
         }
 
+        // elemento raiz da resposta de cada operação
+        private static readonly Dictionary<string, string> respostas = new Dictionary<string, string>
+        {
+            { "GerarNfse", "GerarNfseResposta" },
+            { "SubstituirNfse", "SubstituirNfseResposta" },
+            { "ConsultarNfsePorRps", "ConsultarNfseRpsResposta" },
+            { "ConsultarNfsePorFaixa", "ConsultarNfseFaixaResposta" },
+            { "CancelarNfse", "CancelarNfseResposta" }
+        };
+
         private readonly List<Nota> notas = new List<Nota>();
 
         public static void Main(string[] args)
@@ -81,14 +91,6 @@ namespace servico_deiss_ws
 
         private string Executa(string operacao, string dados)
         {
-            Dictionary<string, string> respostas = new Dictionary<string, string>
-            {
-                { "GerarNfse", "GerarNfseResposta" },
-                { "SubstituirNfse", "SubstituirNfseResposta" },
-                { "ConsultarNfsePorRps", "ConsultarNfseRpsResposta" },
-                { "ConsultarNfsePorFaixa", "ConsultarNfseFaixaResposta" },
-                { "CancelarNfse", "CancelarNfseResposta" }
-            };
             object conteudo = AssinaturaInvalida(dados)
                 ? Erro("E15", "Assinatura digital inválida", "Assine o XML com o certificado digital da empresa")
                 : Processa(operacao, XElement.Parse(dados));
