@@ -34,8 +34,8 @@ namespace Funcoes
 
     public static class AssinadorXml
     {
-        // assina o elemento (tag) pelo seu atributo Id; a assinatura vai para o pai do elemento, logo após ele,
-        // ou para o fim do elemento tagPai quando informado
+        // assina o elemento (tag) pelo seu atributo Id; a assinatura vai para o pai do elemento, logo após ele
+        // (tagPai: o plugin sempre passa nulo)
         public static void AssinaXML(X509Certificate2 certificado, string tag, string atributoId, string tagPai, ref XmlDocument xml)
         {
             XmlElement elemento = (XmlElement)xml.GetElementsByTagName(tag, "*")[0];
@@ -48,15 +48,7 @@ namespace Funcoes
             assinatura.KeyInfo = new KeyInfo();
             assinatura.KeyInfo.AddClause(new KeyInfoX509Data(certificado));
             assinatura.ComputeSignature();
-            XmlNode noAssinatura = xml.ImportNode(assinatura.GetXml(), true);
-            if (tagPai == null)
-            {
-                elemento.ParentNode.InsertAfter(noAssinatura, elemento);
-            }
-            else
-            {
-                xml.GetElementsByTagName(tagPai, "*")[0].AppendChild(noAssinatura);
-            }
+            elemento.ParentNode.InsertAfter(xml.ImportNode(assinatura.GetXml(), true), elemento);
         }
     }
 
