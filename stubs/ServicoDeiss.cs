@@ -117,7 +117,7 @@ namespace servico_deiss_ws
                     List<XElement> lista = notas.Where(n => n.Cnpj == Cnpj(envio.Element(N + "Prestador")) &&
                         n.Numero >= inicial && n.Numero <= final).Select(n => n.CompNfse).ToList();
                     return lista.Count == 0
-                        ? Erro("E93", "Nenhuma NFS-e do prestador na faixa informada", "Confira os números da faixa")
+                        ? Erro("E93", "Nenhuma NFS-e do prestador na faixa informada", null)
                         : new XElement(N + "ListaNfse", lista);
                 case "CancelarNfse":
                     return ErroCancelamento(envio.Element(N + "Pedido")) ??
@@ -157,10 +157,12 @@ namespace servico_deiss_ws
             return false;
         }
 
+        // a Correcao é opcional no ABRASF: vai só quando há o que corrigir
         private static XElement Erro(string codigo, string mensagem, string correcao)
         {
             return new XElement(N + "ListaMensagemRetorno", new XElement(N + "MensagemRetorno",
-                new XElement(N + "Codigo", codigo), new XElement(N + "Mensagem", mensagem), new XElement(N + "Correcao", correcao)));
+                new XElement(N + "Codigo", codigo), new XElement(N + "Mensagem", mensagem),
+                correcao == null ? null : new XElement(N + "Correcao", correcao)));
         }
 
         private static string Cnpj(XElement identificacao)
@@ -222,7 +224,7 @@ namespace servico_deiss_ws
             {
                 return Erro("E78", "NFS-e não encontrada para o prestador", "Confira o número da NFS-e e o CNPJ");
             }
-            return nota.Cancelada ? Erro("E79", "NFS-e já cancelada", "Não é preciso cancelar de novo") : null;
+            return nota.Cancelada ? Erro("E79", "NFS-e já cancelada", null) : null;
         }
 
         // cancela a NFS-e do pedido; a confirmação traz o pedido e a data e hora
