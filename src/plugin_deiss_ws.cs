@@ -149,7 +149,7 @@ namespace plugins
                     {
                         xmlReceive += "<MensagemRetorno><Codigo>" + erro.ChildNodes.Item(0).InnerText +
                             "</Codigo><Mensagem>" + erro.ChildNodes.Item(1).InnerText + "</Mensagem>";
-                        if (erro.ChildNodes.Item(2).InnerText.Trim() != "")
+                        if (erro.ChildNodes.Item(2) != null && erro.ChildNodes.Item(2).InnerText.Trim() != "")
                         {
                             xmlReceive += "<Correcao>" + erro.ChildNodes.Item(2).InnerText + "</Correcao>";
                         }
@@ -272,7 +272,7 @@ namespace plugins
                         {
                             xmlReceive += "<MensagemRetorno><Codigo>" + erro.ChildNodes.Item(0).InnerText +
                                 "</Codigo><Mensagem>" + erro.ChildNodes.Item(1).InnerText + "</Mensagem>";
-                            if (erro.ChildNodes.Item(2).InnerText.Trim() != "")
+                            if (erro.ChildNodes.Item(2) != null && erro.ChildNodes.Item(2).InnerText.Trim() != "")
                             {
                                 xmlReceive += "<Correcao>" + erro.ChildNodes.Item(2).InnerText + "</Correcao>";
                             }
@@ -839,7 +839,7 @@ namespace plugins
 
                 if (servico.Tomador.Endereco != null)
                 {
-                    if (servico.Tomador.Endereco.Uf.ToUpper().Equals("EX"))
+                    if (servico.Tomador.Endereco.Uf != null && servico.Tomador.Endereco.Uf.ToUpper().Equals("EX"))
                     {
                         vEstran = "S";//operação com exterior
                     }
@@ -878,7 +878,8 @@ namespace plugins
                     dest.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio = servico.Tomador.Endereco.CodigoMunicipio;
                     dest.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipioSpecified = servico.Tomador.Endereco.CodigoMunicipioSpecified;
                     dest.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.UfSpecified = (servico.Tomador.Endereco.Uf != null);
-                    dest.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf = selecionaUF(servico.Tomador.Endereco.Uf);
+                    if (servico.Tomador.Endereco.Uf != null)
+                        dest.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf = selecionaUF(servico.Tomador.Endereco.Uf);
                     dest.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais = "1058";
 
                     if (servico.Tomador.Endereco.CodigoPais > 0)
@@ -913,11 +914,13 @@ namespace plugins
             res.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfse_deiss_ws.tcCpfCnpj();
             if (orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item.Length == 14)
             {
+                res.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = nfse_deiss_ws.ItemChoiceType.Cnpj;
                 res.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item =
                     orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
             }
             else
             {
+                res.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = nfse_deiss_ws.ItemChoiceType.Cpf;
                 res.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item =
                     orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
             }
@@ -1032,11 +1035,13 @@ namespace plugins
 
                 if (servico.Prestador.CpfCnpj.Item.Length == 14)
                 {
+                    res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = nfse_deiss_ws.ItemChoiceType.Cnpj;
                     res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item =
                     servico.Prestador.CpfCnpj.Item;
                 }
                 else
                 {
+                    res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = nfse_deiss_ws.ItemChoiceType.Cpf;
                     res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item =
                     servico.Prestador.CpfCnpj.Item;
                 }
@@ -1046,7 +1051,7 @@ namespace plugins
                 {
                     if (servico.Tomador.Endereco != null)
                     {
-                        if (servico.Tomador.Endereco.Uf.ToUpper().Equals("EX"))
+                        if (servico.Tomador.Endereco.Uf != null && servico.Tomador.Endereco.Uf.ToUpper().Equals("EX"))
                         {
                             vEstran = "S";//operação com exterior
                         }
@@ -1095,10 +1100,11 @@ namespace plugins
                             servico.Tomador.Endereco.CodigoMunicipioSpecified;
                         res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio =
                             servico.Tomador.Endereco.CodigoMunicipio;
-                        res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.UfSpecified = true;
+                        res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.UfSpecified = (servico.Tomador.Endereco.Uf != null);
 
-                        res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf =
-                            selecionaUF(servico.Tomador.Endereco.Uf);
+                        if (servico.Tomador.Endereco.Uf != null)
+                            res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf =
+                                selecionaUF(servico.Tomador.Endereco.Uf);
                         res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Cep =
                             servico.Tomador.Endereco.Cep;
                         res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais =
@@ -1488,7 +1494,8 @@ namespace plugins
                     x1.MensagemRetorno[indice] = new nfsetipos.tcMensagemRetorno();
                     x1.MensagemRetorno[indice].Codigo = node.ChildNodes.Item(0).InnerText;
                     x1.MensagemRetorno[indice].Mensagem = node.ChildNodes.Item(1).InnerText;
-                    x1.MensagemRetorno[indice].Correcao = node.ChildNodes.Item(2).InnerText;
+                    if (node.ChildNodes.Item(2) != null)
+                        x1.MensagemRetorno[indice].Correcao = node.ChildNodes.Item(2).InnerText;
                     indice++;
                 }
                 dest.Item = x1;
@@ -1499,15 +1506,18 @@ namespace plugins
                 if (compNfse.Count > 0)
                 {
                     dest.Item = new nfsetipos.ConsultarNfseFaixaRespostaListaNfse();
-                    nfsetipos.tcCompNfse[] c = new nfsetipos.tcCompNfse[1];
-                    c[0] = new nfsetipos.tcCompNfse();
                     nfse_deiss_ws.ConsultarNfseFaixaRespostaListaNfse listaOrigem = (nfse_deiss_ws.ConsultarNfseFaixaRespostaListaNfse)orig.Item;
-                    c[0].Nfse = new nfsetipos.tcNfse();
-                    c[0].Nfse.versao = "2.00";
-                    c[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                    nfse_deiss_ws.tcInfNfse nfseOrig = listaOrigem.CompNfse[0].Nfse.InfNfse;
-                    nfsetipos.tcInfNfse nfseDest = c[0].Nfse.InfNfse;
-                    ConverteNfse(nfseOrig, nfseDest);
+                    nfsetipos.tcCompNfse[] c = new nfsetipos.tcCompNfse[listaOrigem.CompNfse.Length];
+                    for (int i = 0; i < c.Length; i++)
+                    {
+                        c[i] = new nfsetipos.tcCompNfse();
+                        c[i].Nfse = new nfsetipos.tcNfse();
+                        c[i].Nfse.versao = "2.00";
+                        c[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                        nfse_deiss_ws.tcInfNfse nfseOrig = listaOrigem.CompNfse[i].Nfse.InfNfse;
+                        nfsetipos.tcInfNfse nfseDest = c[i].Nfse.InfNfse;
+                        ConverteNfse(nfseOrig, nfseDest);
+                    }
                     ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = c;
                 }
                 else
@@ -1570,7 +1580,8 @@ namespace plugins
                         x1.MensagemRetorno[indice] = new nfsetipos.tcMensagemRetorno();
                         x1.MensagemRetorno[indice].Codigo = node.ChildNodes.Item(0).InnerText;
                         x1.MensagemRetorno[indice].Mensagem = node.ChildNodes.Item(1).InnerText;
-                        x1.MensagemRetorno[indice].Correcao = node.ChildNodes.Item(2).InnerText;
+                        if (node.ChildNodes.Item(2) != null)
+                            x1.MensagemRetorno[indice].Correcao = node.ChildNodes.Item(2).InnerText;
                         indice++;
                     }
                     dest.Item = x1;
@@ -1619,11 +1630,11 @@ namespace plugins
                 nfseDest.ValoresNfse.AliquotaSpecified = false;
                 nfseDest.ValoresNfse.ValorIssSpecified = false;
                 nfseDest.ValoresNfse.ValorLiquidoNfse = nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorServicos -
-                                                        ((nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorPisSpecified ? 0 : nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorPis)) -
-                                                        ((nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorCofinsSpecified ? 0 : nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorCofins)) -
-                                                        ((nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorInssSpecified ? 0 : nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorInss)) -
-                                                        ((nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorIrSpecified ? 0 : nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorIr)) -
-                                                        ((nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorCsllSpecified ? 0 : nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorCsll));
+                                                        ((nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorPisSpecified ? nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorPis : 0)) -
+                                                        ((nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorCofinsSpecified ? nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorCofins : 0)) -
+                                                        ((nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorInssSpecified ? nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorInss : 0)) -
+                                                        ((nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorIrSpecified ? nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorIr : 0)) -
+                                                        ((nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorCsllSpecified ? nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores.ValorCsll : 0));
 
             }
             nfseDest.ValorCreditoSpecified = false;
@@ -1727,7 +1738,9 @@ namespace plugins
             {
                 dest.Prestador = new nfsetipos.tcIdentificacaoPrestador();
                 dest.Prestador.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                dest.Prestador.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.CPF;
+                dest.Prestador.CpfCnpj.ItemElementName = ((nfseOrig.PrestadorServico.IdentificacaoPrestador.CpfCnpj.ItemElementName == nfse_deiss_ws.ItemChoiceType.Cpf)
+                        ? nfsetipos.ItemChoiceType.CPF
+                        : nfsetipos.ItemChoiceType.CNPJ);
                 dest.Prestador.CpfCnpj.Item = nfseOrig.PrestadorServico.IdentificacaoPrestador.CpfCnpj.Item;
                 dest.Prestador.InscricaoMunicipal = nfseOrig.PrestadorServico.IdentificacaoPrestador.InscricaoMunicipal;
             }
@@ -1735,13 +1748,16 @@ namespace plugins
             if (nfseOrigemDeclaracaoPrestacaoServico.Tomador != null)
             {
                 dest.Tomador = new nfsetipos.tcDadosTomador();
-                dest.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
-                dest.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                dest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = ((nfseOrigemDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_deiss_ws.ItemChoiceType.Cpf)
-                        ? nfsetipos.ItemChoiceType.CPF
-                        : nfsetipos.ItemChoiceType.CNPJ); ;
-                dest.Tomador.IdentificacaoTomador.CpfCnpj.Item = nfseOrigemDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item;
-                dest.Tomador.IdentificacaoTomador.InscricaoMunicipal = nfseOrigemDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                if (nfseOrigemDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador != null)
+                {
+                    dest.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
+                    dest.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
+                    dest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = ((nfseOrigemDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_deiss_ws.ItemChoiceType.Cpf)
+                            ? nfsetipos.ItemChoiceType.CPF
+                            : nfsetipos.ItemChoiceType.CNPJ); ;
+                    dest.Tomador.IdentificacaoTomador.CpfCnpj.Item = nfseOrigemDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                    dest.Tomador.IdentificacaoTomador.InscricaoMunicipal = nfseOrigemDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                }
                 dest.Tomador.RazaoSocial = nfseOrigemDeclaracaoPrestacaoServico.Tomador.RazaoSocial;
                 if (nfseOrigemDeclaracaoPrestacaoServico.Tomador.Endereco != null)
                 {
@@ -1754,7 +1770,7 @@ namespace plugins
                     dest.Tomador.Endereco.CodigoMunicipio = nfseOrigemDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio;
                     dest.Tomador.Endereco.Uf = nfseOrigemDeclaracaoPrestacaoServico.Tomador.Endereco.Uf.ToString();
                     dest.Tomador.Endereco.CodigoPaisSpecified = false;
-                    dest.Tomador.Endereco.Cep = nfseOrigemDeclaracaoPrestacaoServico.Tomador.Endereco.Cep.ToString();
+                    dest.Tomador.Endereco.Cep = nfseOrigemDeclaracaoPrestacaoServico.Tomador.Endereco.Cep;
                 }
                 if (nfseOrigemDeclaracaoPrestacaoServico.Tomador.Contato != null)
                 {

@@ -41,13 +41,17 @@ namespace testes
                 : new[] { operacao, caminho, url });
         }
 
-        // cópia de um arquivo de exemplo com um trecho trocado
-        private static string Variante(string arquivo, string de, string para)
+        // cópia de um arquivo de exemplo com trechos trocados (pares de, para)
+        private static string Variante(string arquivo, params string[] trocas)
         {
             string texto = File.ReadAllText(Path.Combine(Pasta, "exemplo", arquivo));
-            Assert.Contains(de, texto);
+            for (int i = 0; i < trocas.Length; i += 2)
+            {
+                Assert.Contains(trocas[i], texto);
+                texto = texto.Replace(trocas[i], trocas[i + 1]);
+            }
             string caminho = Path.GetFullPath("variante_" + arquivo);
-            File.WriteAllText(caminho, texto.Replace(de, para));
+            File.WriteAllText(caminho, texto);
             return caminho;
         }
 
@@ -89,13 +93,27 @@ namespace testes
             Assert.Contains("Discriminacao", erro.Message);
         }
 
-        [Fact]
-        public void Enviar_com_RpsSubstituido_substitui_a_NFSe_guardada_na_consulta()
+        [Theory]
+        [InlineData("<Cnpj>12345678000195</Cnpj>")]
+        [InlineData("<Cpf>12345678909</Cpf>")]
+        public void Enviar_com_RpsSubstituido_substitui_a_NFSe_guardada_na_consulta(string prestador)
         {
-            Executa("enviar", "enviar.xml", true);
-            Executa("consultarrps", "consultarrps.xml");
-            string resposta = Executa("enviar", "substituir.xml", true);
+            const string cnpj = "<Cnpj>12345678000195</Cnpj>";
+            Executa("enviar", Variante("enviar.xml", cnpj, prestador), true);
+            Executa("consultarrps", Variante("consultarrps.xml", cnpj, prestador));
+            string substituir = Variante("substituir.xml", cnpj, prestador);
+            string resposta = Executa("enviar", substituir, true);
             Assert.Contains("<Protocolo>2.A.1</Protocolo>", resposta);
+
+            // o prestador vai com o tipo do seu documento no pedido de cancelamento e no RPS
+            string log = File.ReadAllText("plugin_deiss_ws.log");
+            string envio = log.Substring(log.LastIndexOf("<SubstituirNfseEnvio"));
+            envio = envio.Substring(0, envio.IndexOf("</SubstituirNfseEnvio>"));
+            Assert.Equal(2, envio.Split(new[] { prestador }, StringSplitOptions.None).Length - 1);
+
+            // a NFS-e 1 já foi substituída: a prefeitura responde que está cancelada, sem Correcao
+            resposta = Executa("enviar", substituir, true);
+            Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E79</Codigo><Mensagem>NFS-e já cancelada</Mensagem></MensagemRetorno>", resposta);
         }
 
         [Fact]
@@ -118,32 +136,51 @@ namespace testes
         [Fact]
         public void ConsultarRps_converte_a_NFSe_do_RPS()
         {
-            Executa("enviar", "enviar.xml");
+            // PIS e IR retidos; tomador do exterior, que vai sem identificação
+            Executa("enviar", Variante("enviar.xml", "<ValorServicos>1500.00</ValorServicos>",
+                "<ValorServicos>1500.00</ValorServicos><ValorPis>9.75</ValorPis><ValorIr>22.50</ValorIr>", "<Uf>SP</Uf>", "<Uf>EX</Uf>"));
             nfsetipos.ConsultarNfseRpsResposta resposta = Le<nfsetipos.ConsultarNfseRpsResposta>(Executa("consultarrps", "consultarrps.xml"));
             nfsetipos.tcInfNfse nfse = Assert.IsType<nfsetipos.tcCompNfse>(resposta.Item).Nfse.InfNfse;
             Assert.Equal("1", nfse.Numero);
-            Assert.Equal("A", nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie);
+            Assert.Equal(1467.75m, nfse.ValoresNfse.ValorLiquidoNfse);
+            nfsetipos.tcInfDeclaracaoPrestacaoServico declaracao = nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
+            Assert.Equal("A", declaracao.Rps.IdentificacaoRps.Serie);
+            Assert.Equal(nfsetipos.ItemChoiceType.CNPJ, declaracao.Prestador.CpfCnpj.ItemElementName);
+            Assert.Null(declaracao.Tomador.IdentificacaoTomador);
+            Assert.Equal("Cliente Exemplo Comercio Ltda", declaracao.Tomador.RazaoSocial);
         }
 
         [Fact]
         public void ConsultarNfse_converte_as_NFSe_da_faixa()
         {
-            Executa("enviar", "enviar.xml");
+            // faixa sem NFS-e: a mensagem da prefeitura, que vem sem Correcao
             nfsetipos.ConsultarNfseFaixaResposta resposta = Le<nfsetipos.ConsultarNfseFaixaResposta>(Executa("consultarnfse", "consultarnfse.xml", true));
-            nfsetipos.tcCompNfse nfse = Assert.IsType<nfsetipos.ConsultarNfseFaixaRespostaListaNfse>(resposta.Item).CompNfse[0];
-            Assert.Equal("1", nfse.Nfse.InfNfse.Numero);
-            Assert.Equal(3520509, nfse.Nfse.InfNfse.OrgaoGerador.CodigoMunicipio);
+            Assert.Equal("E93", Assert.IsType<nfsetipos.ListaMensagemRetorno>(resposta.Item).MensagemRetorno[0].Codigo);
+
+            Executa("enviar", "enviar.xml");
+            Executa("enviar", Variante("enviar.xml", "<Numero>1</Numero><Serie>A</Serie>", "<Numero>2</Numero><Serie>A</Serie>"));
+            resposta = Le<nfsetipos.ConsultarNfseFaixaResposta>(Executa("consultarnfse", "consultarnfse.xml", true));
+            nfsetipos.tcCompNfse[] nfses = Assert.IsType<nfsetipos.ConsultarNfseFaixaRespostaListaNfse>(resposta.Item).CompNfse;
+            Assert.Equal(2, nfses.Length);
+            Assert.Equal("1", nfses[0].Nfse.InfNfse.Numero);
+            Assert.Equal("2", nfses[1].Nfse.InfNfse.Numero);
+            Assert.Equal(3520509, nfses[0].Nfse.InfNfse.OrgaoGerador.CodigoMunicipio);
         }
 
         [Fact]
         public void Cancelar_confirma_o_cancelamento()
         {
             Executa("enviar", "enviar.xml");
-            string resposta = Executa("cancelar", Variante("cancelar.xml", "<Numero>2</Numero>", "<Numero>1</Numero>"), true);
+            string cancelar = Variante("cancelar.xml", "<Numero>2</Numero>", "<Numero>1</Numero>");
+            string resposta = Executa("cancelar", cancelar, true);
             Assert.Contains("<Confirmacao Id=\"\"><Pedido><InfPedidoCancelamento Id=\"\"><IdentificacaoNfse><Numero>1</Numero>" +
                 "<CpfCnpj><Cnpj>12345678000195</Cnpj></CpfCnpj><InscricaoMunicipal>123456</InscricaoMunicipal>" +
                 "<CodigoMunicipio>3520509</CodigoMunicipio>", resposta);
             Assert.Matches("<DataHora>\\d{4}-\\d\\d-\\d\\dT", resposta);
+
+            // cancelar de novo: a prefeitura responde que já está cancelada, sem Correcao
+            nfsetipos.CancelarNfseResposta respostaDeNovo = Le<nfsetipos.CancelarNfseResposta>(Executa("cancelar", cancelar, true));
+            Assert.Equal("E79", Assert.IsType<nfsetipos.ListaMensagemRetorno>(respostaDeNovo.Item).MensagemRetorno[0].Codigo);
         }
 
         [Fact]
