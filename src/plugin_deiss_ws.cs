@@ -1396,6 +1396,7 @@ namespace plugins
             nfse_deiss_ws.ConsultarNfseRpsEnvio dest = new nfse_deiss_ws.ConsultarNfseRpsEnvio();
             dest.Prestador = new nfse_deiss_ws.tcIdentificacaoPrestador();
             dest.Prestador.CpfCnpj = new nfse_deiss_ws.tcCpfCnpj();
+            dest.Prestador.CpfCnpj.ItemElementName = ((orig.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.CPF) ? nfse_deiss_ws.ItemChoiceType.Cpf : nfse_deiss_ws.ItemChoiceType.Cnpj);
             dest.Prestador.CpfCnpj.Item = orig.Prestador.CpfCnpj.Item;
             dest.Prestador.InscricaoMunicipal = orig.Prestador.InscricaoMunicipal;
             dest.IdentificacaoRps = new nfse_deiss_ws.tcIdentificacaoRps();

@@ -55,6 +55,15 @@ namespace testes
             return caminho;
         }
 
+        // quantas vezes o trecho aparece no último envio com essa raiz gravado no log
+        private static int VezesNoEnvio(string raiz, string trecho)
+        {
+            string log = File.ReadAllText("plugin_deiss_ws.log");
+            string envio = log.Substring(log.LastIndexOf("<" + raiz));
+            envio = envio.Substring(0, envio.IndexOf("</" + raiz + ">"));
+            return envio.Split(new[] { trecho }, StringSplitOptions.None).Length - 1;
+        }
+
         private static T Le<T>(string xml)
         {
             return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(xml));
@@ -105,11 +114,9 @@ namespace testes
             string resposta = Executa("enviar", substituir, true);
             Assert.Contains("<Protocolo>2.A.1</Protocolo>", resposta);
 
-            // o prestador vai com o tipo do seu documento no pedido de cancelamento e no RPS
-            string log = File.ReadAllText("plugin_deiss_ws.log");
-            string envio = log.Substring(log.LastIndexOf("<SubstituirNfseEnvio"));
-            envio = envio.Substring(0, envio.IndexOf("</SubstituirNfseEnvio>"));
-            Assert.Equal(2, envio.Split(new[] { prestador }, StringSplitOptions.None).Length - 1);
+            // o prestador vai com o tipo do seu documento na consulta, e no pedido de cancelamento e no RPS da substituição
+            Assert.Equal(1, VezesNoEnvio("ConsultarNfseRpsEnvio", prestador));
+            Assert.Equal(2, VezesNoEnvio("SubstituirNfseEnvio", prestador));
 
             // a NFS-e 1 já foi substituída: a prefeitura responde que está cancelada, sem Correcao
             resposta = Executa("enviar", substituir, true);
