@@ -67,7 +67,7 @@ namespace plugins
             ref string resposta)
         {
 
-            Log.WriteLine("plugin_deiss_ws BeltaroEnviarLoteRps v6 21/02/2024");
+            Log.WriteLine("plugin_deiss_ws BeltaroEnviarLoteRps " + VERSAO);
 
             Stream stream = new MemoryStream(500 * 1024);
 
@@ -304,7 +304,7 @@ namespace plugins
             ref string resposta)
         {
          
-            Log.WriteLine("plugin_deiss_ws BeltaroEnviarLoteRpsSincrono v6 21/02/2024");
+            Log.WriteLine("plugin_deiss_ws BeltaroEnviarLoteRpsSincrono " + VERSAO);
             
             resposta = Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
         }
@@ -314,7 +314,7 @@ namespace plugins
             System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
             ref string resposta)
         {
-            Log.WriteLine("plugin_deiss_ws BeltaroConsultarLoteRps v6 21/02/2024");
+            Log.WriteLine("plugin_deiss_ws BeltaroConsultarLoteRps " + VERSAO);
             Stream stream = new MemoryStream(500 * 1024);
             XmlSerializer serializer = null;
             byte[] data = new byte[0];
@@ -415,7 +415,7 @@ namespace plugins
             ref string resposta)
         {
            
-            Log.WriteLine("plugin_deiss_ws ConsultarNfseRps v6 21/02/2024");
+            Log.WriteLine("plugin_deiss_ws ConsultarNfseRps " + VERSAO);
             nfse_deiss_ws.ConsultarNfseRpsEnvio ConsultarNfseRpsEnviar =
                     ConverteConsultarNfseRpsEnvio(envio.ConsultarNfseRpsEnvio);
 
@@ -485,7 +485,7 @@ namespace plugins
             System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
             ref string resposta)
         {
-            Log.WriteLine("plugin_deiss_ws BeltaroConsultarNfseRps v6 21/02/2024");
+            Log.WriteLine("plugin_deiss_ws BeltaroConsultarNfseRps " + VERSAO);
 
             ConsultarNfseRps(envio, url, certificado, ref resposta);
 
@@ -514,7 +514,7 @@ namespace plugins
             System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
             ref string resposta)
         {
-            Log.WriteLine("plugin_deiss_ws BeltaroConsultarNfse v6 21/02/2024");
+            Log.WriteLine("plugin_deiss_ws BeltaroConsultarNfse " + VERSAO);
 
             nfse_deiss_ws.ConsultarNfseFaixaEnvio lote =
                 ConverteConsultarNfseEnvio(envio.ConsultarNfseFaixaEnvio);
@@ -581,7 +581,7 @@ namespace plugins
             ref string resposta)
         {
 
-            Log.WriteLine("plugin_deiss_ws BeltaroCancelarNfse v6 21/02/2024");
+            Log.WriteLine("plugin_deiss_ws BeltaroCancelarNfse " + VERSAO);
             nfse_deiss_ws.CancelarNfseEnvio CancelarNfseEnviar =
                 ConverteCancelarNfseEnvio(envio.CancelarNfseEnvio);
 
@@ -717,7 +717,7 @@ namespace plugins
         private string ConsultarSituacaoLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url,
             System.Security.Cryptography.X509Certificates.X509Certificate2 certificado)
         {
-            Log.WriteLine("plugin_deiss_ws BeltaroConsultarNfseRps v6 21/02/2024");
+            Log.WriteLine("plugin_deiss_ws BeltaroConsultarNfseRps " + VERSAO);
             return Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
         }
 
