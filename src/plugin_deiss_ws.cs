@@ -242,8 +242,6 @@ namespace plugins
                 XmlDocument xmlResponse = new XmlDocument();
                 XmlNodeList nodeListNfse = null;
                 XmlNodeList xnl = null;
-                XmlNodeList xnlMsgErro = null;
-                XmlNodeList xnlCodErro = null;
                 try
                 {
                     xmlResponse.LoadXml(xmlReceive);
@@ -254,8 +252,6 @@ namespace plugins
 
                     nodeListNfse = xmlResponse.GetElementsByTagName("ListaNfse", "*");
                     xnl = xmlResponse.GetElementsByTagName("MensagemRetorno", "*");
-                    xnlCodErro = xmlResponse.GetElementsByTagName("Codigo", "*");
-                    xnlMsgErro = xmlResponse.GetElementsByTagName("Mensagem", "*");
 
                     if (nodeListNfse != null && nodeListNfse.Count > 0)
                     {
@@ -315,9 +311,6 @@ namespace plugins
             ref string resposta)
         {
             Log.WriteLine("plugin_deiss_ws BeltaroConsultarLoteRps " + VERSAO);
-            Stream stream = new MemoryStream(500 * 1024);
-            XmlSerializer serializer = null;
-            byte[] data = new byte[0];
             if (envio.ConsultarLoteRpsEnvio.Protocolo.Contains(".")) // consulta NFSe pelo RPS
             {
                 BeltaroConsultarNfseRpsEnvio BeltaroConsultarNfseRpsEnv = new BeltaroConsultarNfseRpsEnvio();
@@ -729,7 +722,6 @@ namespace plugins
             nfse_deiss_ws.GerarNfseEnvio dest = new nfse_deiss_ws.GerarNfseEnvio();
             dest.Rps = new nfse_deiss_ws.tcDeclaracaoPrestacaoServico();
             dest.Rps.InfDeclaracaoPrestacaoServico = new nfse_deiss_ws.tcInfDeclaracaoPrestacaoServico();
-            nfse_deiss_ws.tcInfDeclaracaoPrestacaoServico infDest = new nfse_deiss_ws.tcInfDeclaracaoPrestacaoServico();
             dest.Rps.InfDeclaracaoPrestacaoServico.Id = orig.LoteRps.Id;
             dest.Rps.InfDeclaracaoPrestacaoServico.Rps = new nfse_deiss_ws.tcInfRps();
             var rps = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps;
@@ -743,7 +735,6 @@ namespace plugins
             destRps.DataEmissao = rps.DataEmissao;            
             destRps.Status = rps.Status;
             destRps.Id = rps.Id;
-            infDest.Rps = destRps;
 
             dest.Rps.InfDeclaracaoPrestacaoServico.Competencia = rps.DataEmissao.Date;
             dest.Rps.InfDeclaracaoPrestacaoServico.Servico = new nfse_deiss_ws.tcDadosServico();
@@ -755,7 +746,7 @@ namespace plugins
             var valoresOrig = infOrigServico.Valores;
 
             valoresDest.ValorServicos = Convert.ToDecimal(valoresOrig.ValorServicos.ToString("n2"));
-            valoresDest.ValorDeducoes = Convert.ToDecimal(valoresOrig.ValorDeducoes.ToString("n2")); ;
+            valoresDest.ValorDeducoes = Convert.ToDecimal(valoresOrig.ValorDeducoes.ToString("n2"));
             valoresDest.ValorDeducoesSpecified = true;
             valoresDest.ValorPis = Convert.ToDecimal(valoresOrig.ValorPis.ToString("n2"));
             valoresDest.ValorPisSpecified = true;
@@ -770,7 +761,6 @@ namespace plugins
             valoresDest.ValTotTributos = valoresDest.ValorPis + valoresDest.ValorCofins + valoresDest.ValorIr + valoresDest.ValorCsll + valoresDest.ValorInss;
             valoresDest.ValTotTributosSpecified = true;
             infDestServ.IssRetido = infOrigServico.IssRetido;
-            infDest.Servico = infDestServ;
             dest.Rps.InfDeclaracaoPrestacaoServico.OptanteSimplesNacional = servico.OptanteSimplesNacional;
             dest.Rps.InfDeclaracaoPrestacaoServico.IncentivoFiscal = servico.IncentivoFiscal;
             if (servico.OptanteSimplesNacional == 1)
@@ -781,7 +771,7 @@ namespace plugins
             valoresDest.OutrasRetencoes = Convert.ToDecimal(valoresOrig.OutrasRetencoes.ToString("n2"));
             valoresDest.OutrasRetencoesSpecified = true;
             valoresDest.Aliquota = valoresOrig.Aliquota;
-            valoresDest.AliquotaSpecified = valoresOrig.AliquotaSpecified; ;
+            valoresDest.AliquotaSpecified = valoresOrig.AliquotaSpecified;
             if ((servico.OptanteSimplesNacional == 1 && infOrigServico.IssRetido == 1) ||
                 infOrigServico.CodigoMunicipio != envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
             {
@@ -793,7 +783,7 @@ namespace plugins
             valoresDest.DescontoIncondicionado = Convert.ToDecimal(valoresOrig.DescontoIncondicionado.ToString("n2"));
             valoresDest.DescontoIncondicionadoSpecified = true;
 
-            int vCodMunPrest = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio; ;
+            int vCodMunPrest = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
             int vCodMunTomador = servico.Servico.CodigoMunicipio;
 
             if ((servico.OptanteSimplesNacional == 1 && infOrigServico.IssRetido == 1) ||
@@ -834,8 +824,6 @@ namespace plugins
             if (servico.Tomador != null)
             {
                 dest.Rps.InfDeclaracaoPrestacaoServico.Tomador = new nfse_deiss_ws.tcDadosTomador();
-                nfse_deiss_ws.tcDadosTomador infDestTom = infDest.Tomador;
-                nfsetipos.tcDadosTomador infOrigTom = servico.Tomador;
 
                 if (servico.Tomador.Endereco != null)
                 {
@@ -1622,8 +1610,7 @@ namespace plugins
             nfseDest.NfseSubstituida = null;
             nfseDest.OutrasInformacoes = null;
 
-            nfse_deiss_ws.tcInfDeclaracaoPrestacaoServico nfseOrigemDeclaracaoPrestacaoServico = new nfse_deiss_ws.tcInfDeclaracaoPrestacaoServico();
-            nfseOrigemDeclaracaoPrestacaoServico = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
+            nfse_deiss_ws.tcInfDeclaracaoPrestacaoServico nfseOrigemDeclaracaoPrestacaoServico = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
             if (nfseOrigemDeclaracaoPrestacaoServico.Servico != null && nfseOrigemDeclaracaoPrestacaoServico.Servico.Valores != null)
             {
                 nfseDest.ValoresNfse = new nfsetipos.tcValoresNfse();
@@ -1677,7 +1664,6 @@ namespace plugins
                     dest.Rps.IdentificacaoRps.Tipo = nfseOrigemDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo;
 
                 }
-                string dataConvert = nfseOrigemDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("dd/MM/yyyy");
                 System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.InvariantCulture;
                 dest.Rps.DataEmissao = DateTime.ParseExact(nfseOrigemDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("dd/MM/yyyy"), "dd/MM/yyyy", culture);
                 dest.Rps.Status = 1;
@@ -1755,7 +1741,7 @@ namespace plugins
                     dest.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
                     dest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = ((nfseOrigemDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_deiss_ws.ItemChoiceType.Cpf)
                             ? nfsetipos.ItemChoiceType.CPF
-                            : nfsetipos.ItemChoiceType.CNPJ); ;
+                            : nfsetipos.ItemChoiceType.CNPJ);
                     dest.Tomador.IdentificacaoTomador.CpfCnpj.Item = nfseOrigemDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item;
                     dest.Tomador.IdentificacaoTomador.InscricaoMunicipal = nfseOrigemDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.InscricaoMunicipal;
                 }
