@@ -315,7 +315,7 @@ namespace plugins
             {
                 BeltaroConsultarNfseRpsEnvio BeltaroConsultarNfseRpsEnv = new BeltaroConsultarNfseRpsEnvio();
                 BeltaroConsultarNfseRpsEnv.Ambiente = envio.Ambiente;
-                string[] chaves = envio.ConsultarLoteRpsEnvio.Protocolo.Split(Convert.ToChar("."));
+                string[] chaves = envio.ConsultarLoteRpsEnvio.Protocolo.Split('.');
                 BeltaroConsultarNfseRpsEnv.ConsultarNfseRpsEnvio = new nfsetipos.ConsultarNfseRpsEnvio();
                 BeltaroConsultarNfseRpsEnv.ConsultarNfseRpsEnvio.IdentificacaoRps = new nfsetipos.tcIdentificacaoRps();
                 BeltaroConsultarNfseRpsEnv.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = chaves[0];
@@ -1206,7 +1206,7 @@ namespace plugins
                 if (origServ.IssRetido == 1)
                 {
                     destServ.ResponsavelRetencaoSpecified = true;
-                    destServ.ResponsavelRetencao = (sbyte)1;//responsabilidade do tomador
+                    destServ.ResponsavelRetencao = 1;//responsabilidade do tomador
                 }
                 if ((orig1.OptanteSimplesNacional == 1 && origServ.IssRetido == 1) ||
                     origServ.CodigoMunicipio != envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
