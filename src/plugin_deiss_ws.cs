@@ -949,7 +949,7 @@ namespace plugins
 
                 nfse_deiss_ws.tcValoresDeclaracaoServico destValores = res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.Valores;
                 nfse_deiss_ws.tcDadosServico dest = res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico;
-                nfsetipos.tcDadosServico orig1 = servico.Servico;
+                nfsetipos.tcDadosServico origServico = servico.Servico;
                 nfsetipos.tcValoresDeclaracaoServico origValores = servico.Servico.Valores;
 
                 // converte valores do InfDeclaracaoPrestacaoServico.Servico
@@ -980,11 +980,11 @@ namespace plugins
                 destValores.ValTotTributosSpecified = true;
 
                 // Converte Servico
-                dest.IssRetido = orig1.IssRetido;
+                dest.IssRetido = origServico.IssRetido;
                 if (res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Servico.IssRetido == 1)
                 {
                     dest.ResponsavelRetencaoSpecified = true;
-                    dest.ResponsavelRetencao = orig1.ResponsavelRetencao;
+                    dest.ResponsavelRetencao = origServico.ResponsavelRetencao;
                     if (dest.ResponsavelRetencao == 0) //nao pode ser 0
                     {
                         dest.ResponsavelRetencao = 1;
@@ -993,28 +993,28 @@ namespace plugins
                 }
                 else
                     dest.ResponsavelRetencaoSpecified = false;
-                dest.ItemListaServico = selecionaItemListaServico(orig1.ItemListaServico);
-                dest.CodigoCnaeSpecified = orig1.CodigoCnaeSpecified;
-                dest.CodigoCnae = orig1.CodigoCnae;
-                dest.CodigoTributacaoMunicipio = orig1.CodigoTributacaoMunicipio;
-                dest.Discriminacao = orig1.Discriminacao;
-                dest.CodigoMunicipio = orig1.CodigoMunicipio;
-                dest.CodigoPais = orig1.CodigoPais;
-                dest.ExigibilidadeISS = orig1.ExigibilidadeISS;
-                dest.MunicipioIncidencia = orig1.CodigoMunicipio;
-                if (orig1.CodigoMunicipio > 0)
+                dest.ItemListaServico = selecionaItemListaServico(origServico.ItemListaServico);
+                dest.CodigoCnaeSpecified = origServico.CodigoCnaeSpecified;
+                dest.CodigoCnae = origServico.CodigoCnae;
+                dest.CodigoTributacaoMunicipio = origServico.CodigoTributacaoMunicipio;
+                dest.Discriminacao = origServico.Discriminacao;
+                dest.CodigoMunicipio = origServico.CodigoMunicipio;
+                dest.CodigoPais = origServico.CodigoPais;
+                dest.ExigibilidadeISS = origServico.ExigibilidadeISS;
+                dest.MunicipioIncidencia = origServico.CodigoMunicipio;
+                if (origServico.CodigoMunicipio > 0)
                 {
                     dest.MunicipioIncidenciaSpecified = true;
                 }
                 else
-                    dest.MunicipioIncidenciaSpecified = orig1.MunicipioIncidenciaSpecified;
+                    dest.MunicipioIncidenciaSpecified = origServico.MunicipioIncidenciaSpecified;
                 if (orig.Ambiente == "h")
                 {
                     dest.MunicipioIncidenciaSpecified = true;
                     dest.MunicipioIncidencia = 3504800;
                 }
                     
-                dest.NumeroProcesso = orig1.NumeroProcesso;
+                dest.NumeroProcesso = origServico.NumeroProcesso;
 
                 // Converte Prestador;
                 res.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Prestador = new nfse_deiss_ws.tcIdentificacaoPrestador();
@@ -1147,11 +1147,11 @@ namespace plugins
                 nfse_deiss_ws.tcDadosServico destServ = res.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico;
                 nfse_deiss_ws.tcIdentificacaoPrestador destPrestador = res.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Prestador;
                 nfsetipos.tcInfRps origRps = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
-                nfsetipos.tcInfDeclaracaoPrestacaoServico orig1 = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
-                dest.Competencia = orig1.Competencia;
+                nfsetipos.tcInfDeclaracaoPrestacaoServico origDeclaracao = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
+                dest.Competencia = origDeclaracao.Competencia;
                 dest.Id = origRps.IdentificacaoRps.Numero;
 
-                nfsetipos.tcDadosServico origServ = orig1.Servico;
+                nfsetipos.tcDadosServico origServ = origDeclaracao.Servico;
                 destRps.Id = "Rps" + origRps.Id;
                 destRps.IdentificacaoRps = new nfse_deiss_ws.tcIdentificacaoRps();
                 destRps.IdentificacaoRps.Numero = origRps.IdentificacaoRps.Numero;
@@ -1167,13 +1167,13 @@ namespace plugins
                     destServ.MunicipioIncidenciaSpecified = true;
                     destServ.MunicipioIncidencia = origServ.CodigoMunicipio;
                 }
-                if (orig1.RegimeEspecialTributacaoSpecified)
+                if (origDeclaracao.RegimeEspecialTributacaoSpecified)
                 {
-                    destServico.RegimeEspecialTributacaoSpecified = orig1.RegimeEspecialTributacaoSpecified;
-                    destServico.RegimeEspecialTributacao = orig1.RegimeEspecialTributacao;
+                    destServico.RegimeEspecialTributacaoSpecified = origDeclaracao.RegimeEspecialTributacaoSpecified;
+                    destServico.RegimeEspecialTributacao = origDeclaracao.RegimeEspecialTributacao;
                 }
-                dest.OptanteSimplesNacional = orig1.OptanteSimplesNacional;
-                dest.IncentivoFiscal = orig1.IncentivoFiscal;
+                dest.OptanteSimplesNacional = origDeclaracao.OptanteSimplesNacional;
+                dest.IncentivoFiscal = origDeclaracao.IncentivoFiscal;
 
                 destRps.Status = origRps.Status;
 
@@ -1208,7 +1208,7 @@ namespace plugins
                     destServ.ResponsavelRetencaoSpecified = true;
                     destServ.ResponsavelRetencao = 1;//responsabilidade do tomador
                 }
-                if ((orig1.OptanteSimplesNacional == 1 && origServ.IssRetido == 1) ||
+                if ((origDeclaracao.OptanteSimplesNacional == 1 && origServ.IssRetido == 1) ||
                     origServ.CodigoMunicipio != envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
                 {
                     destValores.ValorIss = Convert.ToDecimal(origValores.ValorIss.ToString("n2"));
@@ -1224,7 +1224,7 @@ namespace plugins
                         destValores.ValorIss = new decimal(0);
                         destValores.ValorIssSpecified = false;
                     }
-                else if ((orig1.OptanteSimplesNacional == 1 && origServ.IssRetido == 1) ||
+                else if ((origDeclaracao.OptanteSimplesNacional == 1 && origServ.IssRetido == 1) ||
                 origServ.CodigoMunicipio != envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
                 {
                     destValores.ValorIss = Convert.ToDecimal(destValores.ValorIss.ToString("n2"));
@@ -1247,13 +1247,13 @@ namespace plugins
                 destPrestador.CpfCnpj = new nfse_deiss_ws.tcCpfCnpj();
                 destPrestador.CpfCnpj.ItemElementName = ((orig.LoteRps.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.CPF) ? nfse_deiss_ws.ItemChoiceType.Cpf : nfse_deiss_ws.ItemChoiceType.Cnpj);
                 destPrestador.CpfCnpj.Item = orig.LoteRps.CpfCnpj.Item;
-                destPrestador.InscricaoMunicipal = orig1.Prestador.InscricaoMunicipal;
+                destPrestador.InscricaoMunicipal = origDeclaracao.Prestador.InscricaoMunicipal;
 
-                if (orig1.Tomador != null)
+                if (origDeclaracao.Tomador != null)
                 {
                     res.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Tomador = new nfse_deiss_ws.tcDadosTomador();
                     nfse_deiss_ws.tcDadosTomador destTom = res.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Tomador;
-                    nfsetipos.tcDadosTomador origTom = orig1.Tomador;
+                    nfsetipos.tcDadosTomador origTom = origDeclaracao.Tomador;
 
                     if (origTom.IdentificacaoTomador != null)
                     {
@@ -1418,8 +1418,8 @@ namespace plugins
                     XmlNodeList mensagenRetorno = xmlDoc.GetElementsByTagName("MensagemRetorno", "*");
                     if (mensagenRetorno != null && mensagenRetorno.Count > 0)
                     {
-                        nfsetipos.ListaMensagemRetorno x1 = new nfsetipos.ListaMensagemRetorno();
-                        x1.MensagemRetorno = new nfsetipos.tcMensagemRetorno[mensagenRetorno.Count];
+                        nfsetipos.ListaMensagemRetorno listaMensagens = new nfsetipos.ListaMensagemRetorno();
+                        listaMensagens.MensagemRetorno = new nfsetipos.tcMensagemRetorno[mensagenRetorno.Count];
                         for (int j = 0; j < mensagenRetorno.Count; j++)
                         {
                             XmlNode node = mensagenRetorno[j];
@@ -1435,12 +1435,12 @@ namespace plugins
                                 else if (node1.LocalName.Equals("Correcao"))
                                     correcao = node1.InnerText;
                             }
-                            x1.MensagemRetorno[j] = new nfsetipos.tcMensagemRetorno();
-                            x1.MensagemRetorno[j].Codigo = codigo;
-                            x1.MensagemRetorno[j].Mensagem = mensagem;
-                            x1.MensagemRetorno[j].Correcao = correcao;
+                            listaMensagens.MensagemRetorno[j] = new nfsetipos.tcMensagemRetorno();
+                            listaMensagens.MensagemRetorno[j].Codigo = codigo;
+                            listaMensagens.MensagemRetorno[j].Mensagem = mensagem;
+                            listaMensagens.MensagemRetorno[j].Correcao = correcao;
                         }
-                        dest.Item = x1;
+                        dest.Item = listaMensagens;
                     }
 
                 }
@@ -1475,19 +1475,19 @@ namespace plugins
             if (listaRetornoGovSmart.Count > 0)
             {
                 dest.Item = new nfsetipos.ListaMensagemRetorno();
-                nfsetipos.ListaMensagemRetorno x1 = new nfsetipos.ListaMensagemRetorno();
-                x1.MensagemRetorno = new nfsetipos.tcMensagemRetorno[mensagenRetorno.Count];
+                nfsetipos.ListaMensagemRetorno listaMensagens = new nfsetipos.ListaMensagemRetorno();
+                listaMensagens.MensagemRetorno = new nfsetipos.tcMensagemRetorno[mensagenRetorno.Count];
                 int indice = 0;
                 foreach (XmlNode node in mensagenRetorno)
                 {
-                    x1.MensagemRetorno[indice] = new nfsetipos.tcMensagemRetorno();
-                    x1.MensagemRetorno[indice].Codigo = node.ChildNodes.Item(0).InnerText;
-                    x1.MensagemRetorno[indice].Mensagem = node.ChildNodes.Item(1).InnerText;
+                    listaMensagens.MensagemRetorno[indice] = new nfsetipos.tcMensagemRetorno();
+                    listaMensagens.MensagemRetorno[indice].Codigo = node.ChildNodes.Item(0).InnerText;
+                    listaMensagens.MensagemRetorno[indice].Mensagem = node.ChildNodes.Item(1).InnerText;
                     if (node.ChildNodes.Item(2) != null)
-                        x1.MensagemRetorno[indice].Correcao = node.ChildNodes.Item(2).InnerText;
+                        listaMensagens.MensagemRetorno[indice].Correcao = node.ChildNodes.Item(2).InnerText;
                     indice++;
                 }
-                dest.Item = x1;
+                dest.Item = listaMensagens;
             }
             else if (orig.Item.GetType() == typeof(nfse_deiss_ws.ConsultarNfseFaixaRespostaListaNfse))
             {
@@ -1512,13 +1512,13 @@ namespace plugins
                 else
                 {
                     dest.Item = new nfsetipos.ListaMensagemRetorno();
-                    nfsetipos.ListaMensagemRetorno x1 = new nfsetipos.ListaMensagemRetorno();
-                    x1.MensagemRetorno = new nfsetipos.tcMensagemRetorno[1];
-                    x1.MensagemRetorno[0] = new nfsetipos.tcMensagemRetorno();
-                    x1.MensagemRetorno[0].Codigo = "E01";
-                    x1.MensagemRetorno[0].Mensagem = "Retorno da prefeitura vazio";
-                    x1.MensagemRetorno[0].Correcao = "Avaliar no site da prefeitura se a nota existe.";
-                    dest.Item = x1;
+                    nfsetipos.ListaMensagemRetorno listaMensagens = new nfsetipos.ListaMensagemRetorno();
+                    listaMensagens.MensagemRetorno = new nfsetipos.tcMensagemRetorno[1];
+                    listaMensagens.MensagemRetorno[0] = new nfsetipos.tcMensagemRetorno();
+                    listaMensagens.MensagemRetorno[0].Codigo = "E01";
+                    listaMensagens.MensagemRetorno[0].Mensagem = "Retorno da prefeitura vazio";
+                    listaMensagens.MensagemRetorno[0].Correcao = "Avaliar no site da prefeitura se a nota existe.";
+                    dest.Item = listaMensagens;
 
                 }
             }
@@ -1561,19 +1561,19 @@ namespace plugins
                 if (listaError.Count > 0)
                 {
                     dest.Item = new nfsetipos.ListaMensagemRetorno();
-                    nfsetipos.ListaMensagemRetorno x1 = new nfsetipos.ListaMensagemRetorno();
-                    x1.MensagemRetorno = new nfsetipos.tcMensagemRetorno[mensagenRetorno.Count];
+                    nfsetipos.ListaMensagemRetorno listaMensagens = new nfsetipos.ListaMensagemRetorno();
+                    listaMensagens.MensagemRetorno = new nfsetipos.tcMensagemRetorno[mensagenRetorno.Count];
                     int indice = 0;
                     foreach (XmlNode node in mensagenRetorno)
                     {
-                        x1.MensagemRetorno[indice] = new nfsetipos.tcMensagemRetorno();
-                        x1.MensagemRetorno[indice].Codigo = node.ChildNodes.Item(0).InnerText;
-                        x1.MensagemRetorno[indice].Mensagem = node.ChildNodes.Item(1).InnerText;
+                        listaMensagens.MensagemRetorno[indice] = new nfsetipos.tcMensagemRetorno();
+                        listaMensagens.MensagemRetorno[indice].Codigo = node.ChildNodes.Item(0).InnerText;
+                        listaMensagens.MensagemRetorno[indice].Mensagem = node.ChildNodes.Item(1).InnerText;
                         if (node.ChildNodes.Item(2) != null)
-                            x1.MensagemRetorno[indice].Correcao = node.ChildNodes.Item(2).InnerText;
+                            listaMensagens.MensagemRetorno[indice].Correcao = node.ChildNodes.Item(2).InnerText;
                         indice++;
                     }
-                    dest.Item = x1;
+                    dest.Item = listaMensagens;
                 }
             }
             else if (orig.Item.GetType() == typeof(nfse_deiss_ws.tcCancelamentoNfse))
